@@ -23,11 +23,12 @@ namespace NationalInstruments.PatternBasedDigital.Model
         /// </summary>
         internal static void Check(char state, int lineNumber)
         {
-            if (PrivatePinStates.IndexOf(state) >= 0 && !AllowPrivatePinStates)
+            var isPrivate = PrivatePinStates.IndexOf(state) >= 0;
+            if (isPrivate && !AllowPrivatePinStates)
             {
                 throw new CompileException(lineNumber, "private pin state '" + state + "' is not allowed");
             }
-            if (PublicPinStates.IndexOf(state) < 0 && PrivatePinStates.IndexOf(state) < 0)
+            if (!isPrivate && PublicPinStates.IndexOf(state) < 0)
             {
                 throw new CompileException(lineNumber, "unknown pin state '" + state + "'");
             }

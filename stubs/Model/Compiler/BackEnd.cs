@@ -23,8 +23,14 @@ namespace NationalInstruments.PatternBasedDigital.Model.Compiler.BackEnd
             MaxVectorsPerBlock = new int[] { maxVectorsPerPinStateBlock, maxVectorsPerInstructionBlock, maxVectorsPerCommentBlock };
         }
 
+        /// <summary>
+        /// Gets a value indicating whether vector comments are written.
+        /// </summary>
         internal bool GenerateComments { get; }
 
+        /// <summary>
+        /// Gets a value indicating whether header comments are written.
+        /// </summary>
         internal bool GenerateHeaderComments { get; }
 
         /// <summary>
