@@ -202,7 +202,7 @@ namespace NationalInstruments.PatternBasedDigital.Model
         {
             using (var writer = new StreamWriter(Open(path, true)))
             {
-                foreach (var comment in options.GenerateHeaderComments ? _headerComments : new List<string>())
+                foreach (var comment in HeaderComments(options))
                 {
                     writer.WriteLine(("// " + comment).TrimEnd());
                 }
@@ -251,7 +251,7 @@ namespace NationalInstruments.PatternBasedDigital.Model
                     writer.Write(_pinNames[i]);
                     writer.Write(_channels[i]);
                 }
-                var headerComments = options.GenerateHeaderComments ? _headerComments : new List<string>();
+                var headerComments = HeaderComments(options);
                 writer.Write(headerComments.Count);
                 headerComments.ForEach(writer.Write);
                 writer.Write(vectorCount);
@@ -264,6 +264,14 @@ namespace NationalInstruments.PatternBasedDigital.Model
                     _vectorColumns[block.Kind].GetRange(block.First, block.Count).ForEach(writer.Write);
                 }
             }
+        }
+
+        /// <summary>
+        /// Gets the header comments that the options let be written.
+        /// </summary>
+        private List<string> HeaderComments(BackEndOptions options)
+        {
+            return options.GenerateHeaderComments ? _headerComments : new List<string>();
         }
 
         /// <summary>
