@@ -41,7 +41,7 @@ namespace NationalInstruments.PatternBasedDigital.Compiler.ConsoleApplication
                 {
                     // The process is sampled after each target, so memory figures reflect peaks
                     // reached so far in the run, not just for this file.
-                    Process currentProcess = Process.GetCurrentProcess();
+                    using Process currentProcess = Process.GetCurrentProcess();
                     Stopwatch stopWatch = new Stopwatch();
                     if (programSettings.Profile)
                     {
